@@ -201,4 +201,108 @@ public class SlidePrinterTests : IDisposable
         Assert.True(p.SendRawFile(file));
         Assert.Equal(content, Sent());
     }
+
+    [Fact]
+    public void Refresh_FailsAfterRetriesOnNoReplyWrongLeadByteOrShortReply()
+    {
+        var wrongLead = Status();
+        wrongLead[0] = 0x1C;
+        var p = Installed(Status(), wrongLead, wrongLead, wrongLead, Status());
+        Assert.True(p.Refresh(0, 0));
+
+        Assert.False(p.Refresh(2, 0));
+        Assert.Equal(128, new FileInfo(Name + ".in").Length);
+        Assert.Equal("----  Slide Printer ----\r\n    NOT CONNECTED\r\n", p.ToString());
+
+        File.WriteAllBytes(Name + ".in", Status().Take(127).ToArray());
+        Assert.False(p.Refresh(0, 0));
+        Assert.False(p.Refresh(0, 0));
+    }
+
+    [Fact]
+    public void Refresh_AcceptsGoodBlockOnRetry()
+    {
+        var wrongLead = Status();
+        wrongLead[0] = 0;
+        var p = Installed(wrongLead, Status());
+        Assert.True(p.Refresh(1, 0));
+        Assert.Equal(RibbonModels.Mono, p.RibbonType);
+    }
+
+    [Fact]
+    public void Refresh_DecodesEveryErrorBitOfLittleEndianWord()
+    {
+        var s = Status();
+        s[28] = 0x01; s[29] = 0xE0;
+        var p = Installed(s);
+        Assert.True(p.Refresh(0, 0));
+        Assert.Equal(0xE001, p.ErrorBytes);
+        Assert.Equal(new object[] { SPSystemErrors.HeadLifterError, SPSystemErrors.RibbonSupplyContact }, p.SystemError.ToArray());
+    }
+
+    [Fact]
+    public void Refresh_OveragesFloorAtZeroAndPickByRibbon()
+    {
+        var p = Installed(Status(ribbon: 1, panels: 100), Status(ribbon: 0xFF, panels: 100));
+        p.SlideCarrierOverage = 300;
+        p.BlackRibbonOverage = 120;
+        p.ColorRibbonOverage = 30;
+
+        Assert.True(p.Refresh(0, 0));
+        Assert.Equal(0, p.SlidesRemaining);
+        Assert.Equal(0, p.RibbonRemaining);
+
+        Assert.True(p.Refresh(0, 0));
+        Assert.Equal(RibbonModels.Missing, p.RibbonType);
+        Assert.Equal(70, p.RibbonRemaining);
+    }
+
+    [Fact]
+    public void Refresh_BusyCoverAndPrintingBytesFallBack()
+    {
+        var other = Status();
+        other[75] = (byte)'X'; other[76] = (byte)'O'; other[79] = 0x40;
+        var unknown = Status();
+        unknown[75] = 0; unknown[76] = 0;
+        var p = Installed(other, unknown);
+
+        Assert.True(p.Refresh(0, 0));
+        Assert.Equal(SPSystemStatus.PowerOff, p.SystemBusy);
+        Assert.Equal(SPCoverFlag.Open, p.CoverFlag);
+        Assert.Equal(SPPrintingStatus.PrinterBusy, p.PrintingStatus);
+
+        Assert.True(p.Refresh(0, 0));
+        Assert.Equal(SPSystemStatus.Idle, p.SystemBusy);
+        Assert.Equal(SPCoverFlag.Unknown, p.CoverFlag);
+    }
+
+    [Fact]
+    public void ToString_FloorsMonoPanelsAndSplitsFlashChipDescription()
+    {
+        var p = Installed(Status(ribbon: 1, panels: 150), FlashChip("Blue Mono;X"), FlashChip("Slide Ribbon 12"),
+                          FlashChip("A;B;C;D"), new byte[100]);
+        Assert.True(p.Refresh(0, 0));
+
+        var report = p.ToString();
+        Assert.Contains("    Ribbon Panels Remaining: 0\r\n", report);
+        Assert.EndsWith("    Ribbon Serial: Maker Inc  Blue Mono\r\n    Ribbon Lot Number: ?\r\n", report);
+        Assert.EndsWith("    Ribbon Serial: Maker Inc  Slide Ribbon \r\n    Ribbon Lot Number: ?\r\n", p.ToString());
+        Assert.EndsWith("    Ribbon Serial: Maker Inc  A;B;C;D\r\n    Ribbon Lot Number: ?\r\n", p.ToString());
+        Assert.EndsWith("    Ribbon Serial: ?  ?\r\n    Ribbon Lot Number: ?\r\n", p.ToString());
+    }
+
+    [Fact]
+    public void Commands_WithBadInputOrNoPrinterSendNothing()
+    {
+        var p = Installed(Status(ribbon: 2));
+        Assert.False(p.PreloadSlide());
+        Assert.False(p.SetRibbonHeat(40, SPRibbonTypes.Unknown));
+        Assert.False(p.SetUSBSerial(10));
+        Assert.False(p.SendRawFile(Path.Combine(dir, "missing.prn")));
+        Assert.Empty(Sent());
+
+        var absent = new SlidePrinter(Path.Combine(dir, "absent"));
+        Assert.False(absent.SendReset());
+        Assert.False(absent.Refresh(0, 0));
+    }
 }

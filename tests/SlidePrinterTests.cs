@@ -30,7 +30,7 @@ public class SlidePrinterTests : IDisposable
         s[58] = 3;
         s[59] = ribbon;
         s[69] = 0x01; s[70] = 0x2C;
-        s[71] = 0; s[72] = 0; s[73] = 0x01; s[74] = 0x00;
+        s[73] = 0x01;
         s[75] = (byte)'B';
         s[76] = (byte)'C';
         Encoding.ASCII.GetBytes("007").CopyTo(s, 80);
@@ -61,7 +61,7 @@ public class SlidePrinterTests : IDisposable
     public void Refresh_DecodesStatusBlockLessOverages()
     {
         var s = Status(ribbon: 4);
-        s[33] = 0x80; s[57] = 1; s[79] = 0;
+        s[33] = 0x80; s[57] = 1;
         s[83] = 0x04; s[84] = 0xD2;
         s[96] = 5; s[97] = 6; s[98] = 50; s[99] = 60;
         s[110] = 1;

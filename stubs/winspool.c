@@ -62,6 +62,7 @@ int ReadPrinter(printer *p, void *buffer, int count, int *read)
     FILE *f = fopen(p->in, "rb");
     long size;
     char *rest;
+    int ok;
     *read = 0;
     if (f == NULL) return 0;
     *read = (int)fread(buffer, 1, (size_t)count, f);
@@ -72,7 +73,8 @@ int ReadPrinter(printer *p, void *buffer, int count, int *read)
     size = (long)fread(rest, 1, (size_t)size, f);
     fclose(f);
     f = fopen(p->in, "wb");
-    if (f != NULL) { fwrite(rest, 1, (size_t)size, f); fclose(f); }
+    ok = f != NULL;
+    if (ok) { fwrite(rest, 1, (size_t)size, f); fclose(f); }
     free(rest);
-    return f != NULL;
+    return ok;
 }

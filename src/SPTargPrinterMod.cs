@@ -579,13 +579,20 @@ namespace SlideSettings
                             chksum += Data[idx];
                         Data[7] = chksum;
                         IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                        Marshal.Copy(Data, 0, pnts, 8);
-                        // A null transport skips the send without failing. The read below is
-                        // skipped too, so the method then returns true with the ref strings
-                        // unchanged.
-                        if (_printer != null)
+                        try
                         {
-                            _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                            Marshal.Copy(Data, 0, pnts, 8);
+                            // A null transport skips the send without failing. The read below is
+                            // skipped too, so the method then returns true with the ref strings
+                            // unchanged.
+                            if (_printer != null)
+                            {
+                                _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                            }
+                        }
+                        finally
+                        {
+                            Marshal.FreeCoTaskMem(pnts);
                         }
                     }
                     catch (Exception)
@@ -684,10 +691,17 @@ namespace SlideSettings
                     // The block is copied to unmanaged memory because the transport's send takes a
                     // pointer and a length, not a managed array.
                     IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                    Marshal.Copy(Data, 0, pnts, 8);
-                    // Returns the transport's own success flag. No Refresh follows, so USBSerial
-                    // keeps its old value until the next status read.
-                    return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                    try
+                    {
+                        Marshal.Copy(Data, 0, pnts, 8);
+                        // Returns the transport's own success flag. No Refresh follows, so USBSerial
+                        // keeps its old value until the next status read.
+                        return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                    }
+                    finally
+                    {
+                        Marshal.FreeCoTaskMem(pnts);
+                    }
                 }
                 catch (Exception)
                 {
@@ -867,10 +881,17 @@ namespace SlideSettings
                             chksum += Data[idx];
                         Data[0x17] = chksum;
                         IntPtr pnts = Marshal.AllocCoTaskMem(24);
-                        Marshal.Copy(Data, 0, pnts, 24);
-                        // The send result decides the return value. InPreloadMode reflects the
-                        // printer's state only after a later Refresh reads status byte 57.
-                        isGood = _printer.SendBytesToPrinter(_printer.Printer, pnts, 24);
+                        try
+                        {
+                            Marshal.Copy(Data, 0, pnts, 24);
+                            // The send result decides the return value. InPreloadMode reflects the
+                            // printer's state only after a later Refresh reads status byte 57.
+                            isGood = _printer.SendBytesToPrinter(_printer.Printer, pnts, 24);
+                        }
+                        finally
+                        {
+                            Marshal.FreeCoTaskMem(pnts);
+                        }
                     }
                 }
                 catch (Exception)
@@ -1149,8 +1170,15 @@ namespace SlideSettings
                     chksum += Data[idx];
                 Data[7] = chksum;
                 IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                Marshal.Copy(Data, 0, pnts, 8);
-                return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                try
+                {
+                    Marshal.Copy(Data, 0, pnts, 8);
+                    return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                }
+                finally
+                {
+                    Marshal.FreeCoTaskMem(pnts);
+                }
             }
             catch (Exception)
             {
@@ -1176,8 +1204,15 @@ namespace SlideSettings
                     chksum += Data[idx];
                 Data[7] = chksum;
                 IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                Marshal.Copy(Data, 0, pnts, 8);
-                return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                try
+                {
+                    Marshal.Copy(Data, 0, pnts, 8);
+                    return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                }
+                finally
+                {
+                    Marshal.FreeCoTaskMem(pnts);
+                }
             }
             catch (Exception)
             {
@@ -1234,8 +1269,15 @@ namespace SlideSettings
                     chksum += Data[idx];
                 Data[7] = chksum;
                 IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                Marshal.Copy(Data, 0, pnts, 8);
-                return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                try
+                {
+                    Marshal.Copy(Data, 0, pnts, 8);
+                    return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                }
+                finally
+                {
+                    Marshal.FreeCoTaskMem(pnts);
+                }
             }
             catch (Exception)
             {
@@ -1270,8 +1312,15 @@ namespace SlideSettings
                     chksum += Data[idx];
                 Data[7] = chksum;
                 IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                Marshal.Copy(Data, 0, pnts, 8);
-                return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                try
+                {
+                    Marshal.Copy(Data, 0, pnts, 8);
+                    return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                }
+                finally
+                {
+                    Marshal.FreeCoTaskMem(pnts);
+                }
             }
             catch (Exception)
             {
@@ -1301,9 +1350,16 @@ namespace SlideSettings
                     chksum += Data[idx];
                 Data[7] = chksum;
                 IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                Marshal.Copy(Data, 0, pnts, 8);
-                // No reply is read, so true means only that the transport's send returned true.
-                return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                try
+                {
+                    Marshal.Copy(Data, 0, pnts, 8);
+                    // No reply is read, so true means only that the transport's send returned true.
+                    return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                }
+                finally
+                {
+                    Marshal.FreeCoTaskMem(pnts);
+                }
             }
             catch (Exception)
             {
@@ -1333,8 +1389,15 @@ namespace SlideSettings
                     chksum += Data[idx];
                 Data[7] = chksum;
                 IntPtr pnts = Marshal.AllocCoTaskMem(8);
-                Marshal.Copy(Data, 0, pnts, 8);
-                return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                try
+                {
+                    Marshal.Copy(Data, 0, pnts, 8);
+                    return _printer.SendBytesToPrinter(_printer.Printer, pnts, 8);
+                }
+                finally
+                {
+                    Marshal.FreeCoTaskMem(pnts);
+                }
             }
             catch (Exception)
             {

@@ -619,32 +619,32 @@ namespace SlideSettings
                         // Bytes 84 to 117 hold the description text. TrimEnd drops trailing
                         // whitespace but not NUL bytes, which is why ToString later trims '\0'
                         // itself.
-                        String desc1 = System.Text.Encoding.ASCII.GetString(respBuf, 84, 34).TrimEnd();
+                        String descText = System.Text.Encoding.ASCII.GetString(respBuf, 84, 34).TrimEnd();
                         // The number of semicolon-separated fields selects the layout. Two fields
                         // give only a description, and three give the description plus the lot
                         // number from the third field, with the middle field ignored.
-                        String[] desc2 = desc1.Split(new char[] { ';' });
-                        if (desc2.Length == 2)
+                        String[] descFields = descText.Split(new char[] { ';' });
+                        if (descFields.Length == 2)
                         {
-                            description = desc2[0];
+                            description = descFields[0];
                         }
-                        else if (desc2.Length == 3)
+                        else if (descFields.Length == 3)
                         {
-                            description = desc2[0];
-                            lotNumber = desc2[2];
+                            description = descFields[0];
+                            lotNumber = descFields[2];
                         }
                         else
                         {
                             // Without a two- or three-field semicolon split, a final
                             // space-separated word of exactly two characters is cut off: "ABC 12"
                             // becomes "ABC ", keeping the space before it.
-                            string[] tmp1 = desc1.Split(new char[] { ' ' });
-                            if (tmp1.Length > 0 && tmp1[tmp1.Length - 1].Length == 2)
+                            string[] descWords = descText.Split(new char[] { ' ' });
+                            if (descWords.Length > 0 && descWords[descWords.Length - 1].Length == 2)
                             {
-                                description = desc1.Remove(desc1.Length - 2);
+                                description = descText.Remove(descText.Length - 2);
                             }
                             else
-                                description = desc1;
+                                description = descText;
                         }
                         // Bytes 118 to 151 hold the manufacturer text, trimmed the same way as the
                         // description.
@@ -720,7 +720,7 @@ namespace SlideSettings
             * use what we last know to print a human readable string about what we currently know
             * about the printer currently installed on the system.
             */
-            char[] spook = new char[] { '\0' };
+            char[] nulChars = new char[] { '\0' };
             // Built from the cached Refresh values, except the ribbon serial lines, which query
             // the printer live through GetFlashChipInfo.
             string resp = "";
@@ -746,17 +746,17 @@ namespace SlideSettings
                 resp += "    Media Type: " + MediaType.ToString() + "\r\n";
                 resp += "    Ribbon Type: " + RibbonType.ToString() + "\r\n";
                 /* the 200 is a workaround, some mono ribbons state they have 200 more panels then we assume they really have */
-                Int32 RPR = RibbonRemaining;
+                Int32 ribbonPanelsRemaining = RibbonRemaining;
                 // Mono panels are shown 200 lower, on top of the BlackRibbonOverage already
                 // subtracted in Refresh, with a floor at zero: 350 prints 150, and 150 prints 0.
                 // Other ribbon types print RibbonRemaining unchanged.
                 if (RibbonType == RibbonModels.Mono)
                 {
                     if (RibbonRemaining <= 200)
-                        RPR = 0;
-                    else RPR -= 200;
+                        ribbonPanelsRemaining = 0;
+                    else ribbonPanelsRemaining -= 200;
                 }
-                resp += "    Ribbon Panels Remaining: " + RPR.ToString() + "\r\n";
+                resp += "    Ribbon Panels Remaining: " + ribbonPanelsRemaining.ToString() + "\r\n";
                 // SlidesRemaining here has already been reduced by SlideCarrierOverage.
                 resp += "    Slides Remaining: " + SlidesRemaining.ToString() + "\r\n";
                 resp += "    Slides Printed: " + SlidesPrinted.ToString() + "\r\n";
@@ -778,13 +778,13 @@ namespace SlideSettings
                 {
                     // Trims the NUL characters that the fixed-width ASCII fields can carry, since
                     // TrimEnd in GetFlashChipInfo does not remove them.
-                    resp += "    Ribbon Serial: " + manf.Trim(spook) + "  " + descr.Trim(spook) + "\r\n";
-                    resp += "    Ribbon Lot Number: " + lotnum.Trim(spook) + "\r\n";
+                    resp += "    Ribbon Serial: " + manf.Trim(nulChars) + "  " + descr.Trim(nulChars) + "\r\n";
+                    resp += "    Ribbon Lot Number: " + lotnum.Trim(nulChars) + "\r\n";
                 }
                 else
                 {
                     // On failure, manf is still '?' unless it was assigned before an exception.
-                    resp += "    Ribbon Serial: " + manf.Trim(spook) + "  ??\r\n";
+                    resp += "    Ribbon Serial: " + manf.Trim(nulChars) + "  ??\r\n";
                     resp += "    Ribbon Lot Number:   ??\r\n";
                 }
             }

@@ -160,8 +160,8 @@ namespace SlideSettings
     /// </summary>
     public class SlidePrinter
     {
-        public const byte SlideMediaMissing = (byte)(0xff);
-        public const byte SlideMediaInvalid = (byte)(0xfe);
+        public const byte SlideMediaMissing = 0xff;
+        public const byte SlideMediaInvalid = 0xfe;
         /// <summary>
         /// Backing value for SlidePercentRemaining. The getter recomputes and overwrites it on
         /// every read, so a value stored through the setter does not survive the next get.
@@ -524,7 +524,7 @@ namespace SlideSettings
                 // Treats 100 as the scale: SlidesRemaining, already reduced by SlideCarrierOverage
                 // in Refresh, is divided by 100, multiplied by 100 as doubles and truncated to
                 // int. The figure comes from the last Refresh, and no printer I/O happens here.
-                _slidePercentRemaining = (int)(((double)SlidesRemaining / (double)100f) * 100.0f);
+                _slidePercentRemaining = (int)(SlidesRemaining / 100.0 * 100.0);
                 return _slidePercentRemaining;
             }
             set
@@ -734,11 +734,11 @@ namespace SlideSettings
                 resp += "    FW Ver: " + FWVersion + "(" + FWChksum + ")\r\n";
                 resp += "    Status: " + SystemBusy.ToString() + "\r\n";
                 // Prints each decoded error on its own line. The list holds boxed SPSystemErrors,
-                // so the cast recovers the enum name.
+                // and each one prints as its enum name.
                 if (SystemError.Count > 0)
                 {
                     foreach (var x in SystemError)
-                        resp += "    Error: " + (SPSystemErrors)x + "\r\n";
+                        resp += "    Error: " + x + "\r\n";
                 }
                 else
                     resp += "    Error: None\r\n";
@@ -939,7 +939,7 @@ namespace SlideSettings
                             // 0x10 and 0x01 give 0x0110, which ProcessErrorByte turns into
                             // PaperOut and RibbonOut.
                             ErrorBytes = (UInt16)(respBuf[29] << 8 | respBuf[28]); /* two bytes of error data that processErrorBytes knows how to deal with */
-                            ProcessErrorByte((UInt16)(respBuf[28] | (UInt16)(respBuf[29] << 8)));
+                            ProcessErrorByte(ErrorBytes);
                             if (respBuf[75] == 'B')
                                 SystemBusy = SPSystemStatus.Busy;
                             else if (respBuf[75] == 'X')
@@ -1071,7 +1071,7 @@ namespace SlideSettings
                             TakeupPWMValue = respBuf[78];
                             // Head resistance is big-endian, with byte 83 high and byte 84 low,
                             // the same order SetHeadResistance sends it in.
-                            HeadResistance = (UInt16)(respBuf[84] | (UInt16)(respBuf[83] << 8));
+                            HeadResistance = (UInt16)(respBuf[84] | (respBuf[83] << 8));
                             SupplyAdjust = respBuf[85];
                             TakeupAdjust = respBuf[86];
                             YelRibbonValue = respBuf[87];

@@ -167,7 +167,6 @@ namespace SlideSettings
         /// every read, so a value stored through the setter does not survive the next get.
         /// </summary>
         private int _slidePercentRemaining;
-        private int _ribbonPercentRemaining;
         /// <summary>
         /// The transport that moves the bytes. Every command and every read goes through it,
         /// addressed by the name the constructor copies into it.
